@@ -51,9 +51,9 @@ static class DownloadSetup {
             var buffer = new byte[81920];
             // 961026294 bytes in 20971520-byte pieces gives indices 000 to 045, and the last piece
             // holds 17307894 bytes.
-            for (var index = 0; output.Position < 961026294L; index++) {
-                var expected = Math.Min(20971520L, 961026294L - output.Position);
-                var chunk = "https://downloads.example/releases/0.9.80/payload/" + index.ToString("000", CultureInfo.InvariantCulture) + ".bin";
+            for (var index = 0; output.Position < ReleaseInfo.Size; index++) {
+                var expected = Math.Min(ReleaseInfo.ChunkSize, ReleaseInfo.Size - output.Position);
+                var chunk = ReleaseInfo.Prefix + index.ToString("000", CultureInfo.InvariantCulture) + ".bin";
                 using (var chunkStop = CancellationTokenSource.CreateLinkedTokenSource(stop)) {
                     // Each piece gets its own four-minute limit, on top of the overall token.
                     chunkStop.CancelAfter(TimeSpan.FromMinutes(4));
@@ -73,14 +73,14 @@ static class DownloadSetup {
                     }
                 }
                 // Long arithmetic avoids overflow; after the first piece this reports 2.
-                progress((int)(100 * output.Position / 961026294L));
+                progress((int)(100 * output.Position / ReleaseInfo.Size));
             }
         }
         // The file is reopened after the writer is disposed, so the hash covers every written
         // byte.
         using (var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
         using (var hash = SHA512.Create()) {
-            if (input.Length != 961026294L || Convert.ToBase64String(hash.ComputeHash(input)) != "4rpizJkyqqheoyG+UXnKk1RFRibEUfLtN6FZZvM1M7dhhVNLCzwpKbS1CWzeiOHEHDGbc0oH7TcLKPbUiq1uDQ==") { throw new InvalidDataException(); }
+            if (input.Length != ReleaseInfo.Size || Convert.ToBase64String(hash.ComputeHash(input)) != ReleaseInfo.Hash) { throw new InvalidDataException(); }
         }
         // Checked again, so a cancel during hashing never launches the installer.
         stop.ThrowIfCancellationRequested();
