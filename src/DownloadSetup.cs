@@ -102,11 +102,11 @@ static class DownloadSetup {
     private static int Main(string[] args) {
         try {
         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-        var arguments = DownloadSetup.InstallArguments(args);
+        var arguments = InstallArguments(args);
         // A single two-hour token covers the whole run. In silent mode, when it expires the
         // exception becomes exit code 1.
         using (var stop = new CancellationTokenSource(TimeSpan.FromHours(2))) {
-        if (arguments.Length != 0) { return DownloadSetup.Install(arguments, delegate {}, stop.Token).GetAwaiter().GetResult(); }
+        if (arguments.Length != 0) { return Install(arguments, delegate {}, stop.Token).GetAwaiter().GetResult(); }
         Application.EnableVisualStyles();
         using (var form = new Form { Text = "피움 설치", Width = 400, Height = 125, MaximizeBox = false, StartPosition = FormStartPosition.CenterScreen }) {
         var label = new Label { Text = "피움 설치 파일을 내려받고 있습니다.", Dock = DockStyle.Top, Height = 32 };
@@ -127,7 +127,7 @@ static class DownloadSetup {
         form.Shown += async delegate {
             try {
                 // BeginInvoke moves progress updates from the worker thread onto the UI thread.
-                result = await Task.Run(() => DownloadSetup.Install(arguments, delegate(int value) { form.BeginInvoke(new Action(delegate {
+                result = await Task.Run(() => Install(arguments, delegate(int value) { form.BeginInvoke(new Action(delegate {
                     bar.Value = value;
                     if (value == 100) { label.Text = "파일 무결성을 확인하고 설치를 시작합니다."; }
                 })); }, stop.Token));
